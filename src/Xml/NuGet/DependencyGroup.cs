@@ -1,0 +1,12 @@
+using System.Xml.Serialization;
+
+namespace Belveza.Development.Xml.NuGet;
+
+/// <summary>
+/// Dependencies for one target framework, read from the targetFramework attribute.
+/// </summary>
+public class DependencyGroup
+{
+    [XmlAttribute("targetFramework")]
+    public string TargetFramework { get; set; }
+}
