@@ -43,16 +43,16 @@ namespace Belveza.Development
 		/// <summary>
 		/// Runs the command invoked by the given executable and arguments within the provided working directory.
 		/// </summary>
-		/// <param name="standardOutput">Callback invoked (line by line) for every line the process writes to standard output - ignored if the callback is null.</param>
-		/// <param name="standardError">Callback invoked (line by line) for every line the process writes to standard error - ignored if the callback is null.</param>
-		public static async Task<StreamingCommandResult> RunAsync(string executable, IEnumerable<string> arguments, string workingDirectory, Action<string> standardOutput = null, Action<string> standardError = null, CancellationToken cancellationToken = default(CancellationToken))
+		/// <param name="onStandardOutput">Callback invoked (line by line) for every line the process writes to standard output - ignored if the callback is null.</param>
+		/// <param name="onStandardError">Callback invoked (line by line) for every line the process writes to standard error - ignored if the callback is null.</param>
+		public static async Task<StreamingCommandResult> RunAsync(string fileName, IEnumerable<string> arguments, string workingDirectory, Action<string> onStandardOutput = null, Action<string> onStandardError = null, CancellationToken cancellationToken = default(CancellationToken))
 		{
 			StringBuilder output = new StringBuilder();
 			StringBuilder error = new StringBuilder();
 
 			// Validation is off so a non-zero exit code is returned in the result instead of
 			// thrown; the delegates run for each line as it arrives, before the method returns.
-			var result = await Cli.Wrap(executable).WithArguments(arguments).WithWorkingDirectory(workingDirectory).WithValidation(CommandResultValidation.None).WithStandardOutputPipe(PipeTarget.ToDelegate(line => { output.AppendLine(line); standardOutput?.Invoke(line); })).WithStandardErrorPipe(PipeTarget.ToDelegate(line => { error.AppendLine(line); standardError?.Invoke(line); })).ExecuteAsync(cancellationToken);
+			var result = await Cli.Wrap(fileName).WithArguments(arguments).WithWorkingDirectory(workingDirectory).WithValidation(CommandResultValidation.None).WithStandardOutputPipe(PipeTarget.ToDelegate(line => { output.AppendLine(line); onStandardOutput?.Invoke(line); })).WithStandardErrorPipe(PipeTarget.ToDelegate(line => { error.AppendLine(line); onStandardError?.Invoke(line); })).ExecuteAsync(cancellationToken);
 
 			// Both texts keep a line break after every line, including the last.
 			return new StreamingCommandResult(result.ExitCode, output.ToString(), error.ToString());

@@ -12,5 +12,6 @@ public enum AICodingProvider
     Claude,
     Codex,
     Gemini,
-    OpenCode
+    OpenCode,
+    Copilot
 }

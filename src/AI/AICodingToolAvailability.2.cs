@@ -3,7 +3,7 @@ namespace Belveza.Development.AI;
 /// <summary>
 /// Describes whether each supported AI coding CLI is installed and reachable.
 /// </summary>
-public sealed class AICodingToolAvailability
+public sealed partial class AICodingToolAvailability
 {
     /// <summary>
     /// A snapshot taken when GetAvailability ran; it is not refreshed after later installs.

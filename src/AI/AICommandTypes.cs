@@ -11,7 +11,11 @@ public enum AICodingPermissionMode
     /// </summary>
     Manual,
     Auto,
-    Bypass
+    Bypass,
+    /// <summary>Older name of <see cref="Bypass"/>.</summary>
+    YoloMode = Bypass,
+    /// <summary>Older name of <see cref="Auto"/>.</summary>
+    Automatic = Auto
 }
 
 /// <summary>

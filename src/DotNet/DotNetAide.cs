@@ -18,7 +18,7 @@ namespace Belveza.Development.DotNet
 		/// <summary>
 		/// SDK-style projects use the short modern format; Legacy covers the older verbose format.
 		/// </summary>
-		SdkStyle,
+		Sdk,
 		Legacy,
 	}
 

@@ -87,10 +87,10 @@ namespace Belveza.Development.Loki
 				// one argument.
 				await nssm.InstallAsync(
 					serviceName: options.ServiceName,
-					application: lokiExePath,
+					exePath: lokiExePath,
 					arguments: $"-config.file=\"{configPath}\"",
-					appDirectory: installDir,
-					description: $"Loki ({options.ServiceName})");
+					workingDirectory: installDir,
+					displayName: $"Loki ({options.ServiceName})");
 
 				statusProgress?.Report($"Loki service \"{options.ServiceName}\" installed and started.");
 

@@ -8,6 +8,11 @@ namespace Belveza.Development.WorkLog
     /// </summary>
     public class DevWorkLogEntry
     {
+        /// <summary>
+        /// How many human work seconds one second of AI work stands for.
+        /// </summary>
+        public const int HumanWorkTimeMultiplier = 3;
+
         public string Project { get; set; } = "";
         public string PromptGuid { get; set; } = "";
         public DateTimeOffset StartTime { get; set; }
