@@ -47,7 +47,7 @@ public static class AICliInvoker
 			}
 			tmpFile = Path.ChangeExtension(tmpFile, ".ps1");
 			File.WriteAllText(tmpFile, sb.ToString(), Encoding.UTF8);
-			cmd = $"powershell.exe -NoExit -ExecutionPolicy Bypass -File \"{tmpFile}\"";
+			cmd = $"/c powershell.exe -NoExit -ExecutionPolicy Bypass -File \"{tmpFile}\"";
 		}
 		ProcessStartInfo startInfo = new ProcessStartInfo("cmd.exe")
 		{

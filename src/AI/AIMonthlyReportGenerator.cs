@@ -38,7 +38,7 @@ namespace Belveza.Development.AI
             {
                 foreach (var provider in providers)
                 {
-                    // Gemini maps to null here, so it is skipped rather than failing; an unknown
+                    // Gemini and Copilot map to null here, so it is skipped rather than failing; an unknown
                     // enum value throws instead.
                     var parser = CreateParser(provider);
                     if (parser == null)
@@ -147,6 +147,7 @@ namespace Belveza.Development.AI
                 AICodingProvider.Codex => new CodexSessionParser(),
                 AICodingProvider.OpenCode => new OpenCodeSessionParser(),
                 AICodingProvider.Gemini => null,
+                AICodingProvider.Copilot => null,
                 _ => throw new ArgumentOutOfRangeException(nameof(provider), provider, null)
             };
 
