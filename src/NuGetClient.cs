@@ -50,9 +50,9 @@ namespace Belveza.Development
 
         public List<NuGetServerPackageVersion> ListLatestPackages()
         {
-            // Asks for up to 100000 entries in one request, and only the first page returned is
-            // read.
-            return QueryFeed(m_serverUrl + "/api/v2/Packages?$top=100000");
+            // Asks for the latest version of each package, up to 100000 entries in one request,
+            // and only the first page returned is read.
+            return QueryFeed(m_serverUrl + "/api/v2/Packages?$filter=IsLatestVersion&$top=100000");
         }
 
         public List<NuGetServerPackageVersion> ListVersions(string packageId)

@@ -70,10 +70,11 @@ public class XmlBase<T>: IFileName
     }
 
     /// <summary>
-    /// Writes nothing; use Save(Stream) to persist.
+    /// Writes the model to the given file, or to <see cref="FileName"/> when none is given.
     /// </summary>
     public void Save(string fileName=null)
     {
-
+        using (var fs = new FileStream(fileName ?? FileName, FileMode.Create, FileAccess.Write))
+            Save(fs);
     }
 }

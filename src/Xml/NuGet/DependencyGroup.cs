@@ -9,4 +9,7 @@ public class DependencyGroup
 {
     [XmlAttribute("targetFramework")]
     public string TargetFramework { get; set; }
+
+    [XmlElement("dependency")]
+    public List<Dependency> Dependencies { get; set; } = new List<Dependency>();
 }

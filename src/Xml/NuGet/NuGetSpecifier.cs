@@ -51,6 +51,9 @@ public class Metadata
 	[XmlElement("requireLicenseAcceptance")]
 	public bool? RequireLicenseAcceptance { get; set; }	
 
+	/// <summary>Leaves the element out while no value is set (a nil element fails nuget pack).</summary>
+	public bool ShouldSerializeRequireLicenseAcceptance() => RequireLicenseAcceptance.HasValue;
+
 	/// <summary>
 	/// Serialized as a "dependencies" element holding one "group" element per entry.
 	/// </summary>

@@ -35,6 +35,7 @@ public class NuGetWrapper
 		proc.Arguments = args;
 		if (string.IsNullOrEmpty(m_exeFileName)) proc.FileName = "nuget.exe"; else proc.FileName = m_exeFileName;
 		proc.UseShellExecute = false;
+		if (!string.IsNullOrEmpty(m_projectDir)) proc.WorkingDirectory = m_projectDir;
 		using (System.Diagnostics.Process? exe = System.Diagnostics.Process.Start(proc))
 		{
 			exe.WaitForExit();
