@@ -49,8 +49,9 @@ public class PublishLocator
             options.RecurseSubdirectories = true;
             options.IgnoreInaccessible = true;
 
-            // The name match is ordinal and case-sensitive, so "publish" is not found.
-            foreach (var i in d.EnumerateDirectories("*.*", options).Where(i => i.Name == "Publish"))
+            // "*" matches every name, with or without a dot. The name match is ordinal and
+            // case-sensitive, so "publish" is not found.
+            foreach (var i in d.EnumerateDirectories("*", options).Where(i => i.Name == "Publish"))
             {
                 m_references.Add(new PublishDirReference(i));
             }

@@ -92,7 +92,8 @@ namespace Belveza.Development
 						RootDirectory = fiSolution.DirectoryName,
 						LastWriteTimeUtc = fiSolution.LastWriteTimeUtc,
 						ProjectCount = CountProjects(fiSolution.FullName),
-						Type = SolutionType.VisualStudio
+						Type = SolutionType.VisualStudio,
+				DisplayType = SolutionType.VisualStudio.ToDisplayString()
 					});
 				}
 
@@ -137,7 +138,8 @@ namespace Belveza.Development
 				RootDirectory = di.FullName,
 				LastWriteTimeUtc = diMetadata.LastWriteTimeUtc,
 				ProjectCount = nbProjects,
-				Type = SolutionType.Eclipse
+				Type = SolutionType.Eclipse,
+				DisplayType = SolutionType.Eclipse.ToDisplayString()
 			});
 		}
 
@@ -155,7 +157,8 @@ namespace Belveza.Development
 				RootDirectory = di.FullName,
 				LastWriteTimeUtc = fiSettings.LastWriteTimeUtc,
 				ProjectCount = this.CountGradleModules(di, 0),
-				Type = SolutionType.VSCodeGradle
+				Type = SolutionType.VSCodeGradle,
+				DisplayType = SolutionType.VSCodeGradle.ToDisplayString()
 			});
 		}
 
@@ -204,7 +207,8 @@ namespace Belveza.Development
 				RootDirectory = di.FullName,
 				LastWriteTimeUtc = di.LastWriteTimeUtc,
 				ProjectCount = 0,
-				Type = SolutionType.Web
+				Type = SolutionType.Web,
+				DisplayType = SolutionType.Web.ToDisplayString()
 			});
 		}
 

@@ -7,13 +7,38 @@ namespace Belveza.Development;
 
 public class VSProjectModifier
 {
+    /// <summary>
+    /// Converts an old-style project file into the SDK style, in place: output type and path,
+    /// target framework, and the packages of a packages.config beside it as package references.
+    /// </summary>
     public void ConvertProject(string projFile)
     {
         if (File.Exists(projFile))
         {
+            var legacy = Xml.VSLegacy.VSLegacyProject.FromFile(projFile);
+            var groups = legacy.PropertyGroups;
 
+            var outputType = groups.Select(i => i.OutputType).FirstOrDefault(i => !String.IsNullOrEmpty(i));
+            var isExe = outputType == "Exe" || outputType == "WinExe";
+            var outputPath = groups.Select(i => i.OutputPath).FirstOrDefault(i => !String.IsNullOrEmpty(i));
+            var project = new Xml.VS2022.ProjectBuilder().NewProject(projFile, isExe, outputPath);
+
+            // "v4.7.2" becomes "net472".
+            var frameworkVersion = groups.Select(i => i.TargetFrameworkVersion).FirstOrDefault(i => !String.IsNullOrEmpty(i));
+            if (frameworkVersion != null)
+                project.PropertyGroups[0].TargetFramework = "net" + frameworkVersion.TrimStart('v', 'V').Replace(".", "");
+
+            var packagesFile = Path.Combine(Path.GetDirectoryName(Path.GetFullPath(projFile)), "packages.config");
+            if (File.Exists(packagesFile))
+            {
+                var items = new Xml.VS2022.ItemGroup();
+                items.PackageReferences.AddRange(Xml.VSLegacy.PackagesFile.FromFile(packagesFile).Packages
+                    .Select(i => new Xml.VS2022.PackageReference { Include = i.Id, Version = i.Version }));
+                project.ItemGroups.Add(items);
+            }
+
+            project.Save();
         }
-
     }
 
     /// <summary>

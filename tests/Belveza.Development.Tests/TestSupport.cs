@@ -74,3 +74,11 @@ public sealed class StubServer : IDisposable
         m_process.Dispose();
     }
 }
+
+/// <summary>
+/// Tests that change what the whole process shares (current folder, environment) run one at a time.
+/// </summary>
+[Xunit.CollectionDefinition("Serial", DisableParallelization = true)]
+public class SerialCollection
+{
+}

@@ -1,7 +1,7 @@
 namespace Belveza.Development.Xml.VS2022;
 
 /// <summary>
-/// Builds a minimal SDK project; the name and outputPath arguments are ignored.
+/// Builds a minimal SDK project whose file name is <c>name</c>, so that Save() writes it there.
 /// </summary>
 public class ProjectBuilder
 {
@@ -12,9 +12,9 @@ public class ProjectBuilder
 
     public VSProject NewProject(string name, bool isExe=false, string outputPath=null)
     {
-        var project = new VSProject();
+        var project = new VSProject { FileName = name };
 
-        var group = new PropertyGroup();
+        var group = new PropertyGroup { OutputPath = outputPath };
 
         if (isExe)
             group.OutputType = OutputTypes.Exe;

@@ -3,13 +3,13 @@ using System.Xml.Serialization;
 namespace Belveza.Development.Xml.VS2022;
 
 /// <summary>
-/// Assembly reference; HintPath is read as an attribute, not a child element.
+/// Assembly reference; HintPath is read from its child element.
 /// </summary>
 public class Reference
 {
     [XmlAttribute]
     public string Include { get; set; }
 
-    [XmlAttribute]
+    [XmlElement]
     public string HintPath { get; set; }
 }

@@ -44,8 +44,8 @@ public class PackagesFile
         if(String.IsNullOrEmpty(fileName))
             throw new ArgumentException("Invalid output file name. File name is empty");
 
-        // OpenWrite does not truncate, so shorter output leaves old bytes at the end of the file.
-        using (var stream = File.OpenWrite(fileName))
+        // Create truncates, so a shorter output leaves no old bytes at the end of the file.
+        using (var stream = File.Create(fileName))
         {
             Save(stream);
         }

@@ -9,7 +9,7 @@ namespace Belveza.Development.Xml.VSLegacy;
 /// <summary>
 /// Old-style project file; also matches SDK projects, so test it after VSProject.
 /// </summary>
-[XmlRoot("Project")]
+[XmlRoot("Project", Namespace = "http://schemas.microsoft.com/developer/msbuild/2003")]
 public class VSLegacyProject : XmlBase<VSLegacyProject>, IOutputPath
 {
     [XmlAttribute]
