@@ -226,7 +226,7 @@ public class SvgToIconSynchronizer
     /// Writes an ICO file with embedded PNG images. sizes and pngPayloads are paired by index, so
     /// sizes needs at least as many entries.
     /// </summary>
-    private static void WriteIcon(string icoPath, IList<int> sizes, IList<byte[]> pngPayloads)
+    internal static void WriteIcon(string icoPath, IList<int> sizes, IList<byte[]> pngPayloads)
     {
         using var stream = new FileStream(icoPath, FileMode.Create, FileAccess.Write, FileShare.None);
         using var writer = new BinaryWriter(stream);

@@ -28,11 +28,11 @@ namespace Belveza.Development.Python
                 var subdirs = rootDir.GetDirectories().Where(i => i.Name.ToLower().Contains("python")).ToList();
                 foreach (DirectoryInfo dir in subdirs)
                 {
-
+                    if (File.Exists(Path.Combine(dir.FullName, PYTHON_EXE_NAME)))
+                        paths.Add(dir.FullName);
                 }
             }
 
-            // Matching folders are never added, so the returned array is always empty.
             return paths.ToArray();
         }
     }
