@@ -200,8 +200,8 @@ namespace Belveza.Development {
 
         private static string DecodePath(string path) {
             if (string.IsNullOrEmpty(path)) return path;
-            // Turns forward slashes into backslashes, which suits Windows paths only.
-            return path.Replace(@"\:", ":").Replace(@"/", @"\");
+            // Turns forward slashes into the platform's separator (backslashes on Windows).
+            return path.Replace(@"\:", ":").Replace('/', Path.DirectorySeparatorChar);
         }
     }
 }

@@ -18,11 +18,15 @@ namespace Belveza.Development.Maven
 	public class MavenDownloader
 	{
 		/// <summary>
-		/// The search returns at most 200 jar documents for a group; artifacts beyond that page are
-		/// never listed.
+		/// The search query, with {0} for the group. The search returns at most 200 jar documents
+		/// for a group; artifacts beyond that page are never listed.
 		/// </summary>
-		private const string SearchUrl = "https://search.maven.org/solrsearch/select?q=g:%22{0}%22&fq=p:jar&rows=200&wt=json";
-		private const string RepositoryUrl = "https://repo1.maven.org/maven2";
+		public string SearchUrl { get; set; } = "https://search.maven.org/solrsearch/select?q=g:%22{0}%22&fq=p:jar&rows=200&wt=json";
+
+		/// <summary>
+		/// The address of the Maven repository, without a trailing slash.
+		/// </summary>
+		public string RepositoryUrl { get; set; } = "https://repo1.maven.org/maven2";
 		private readonly HttpClient client;
 
 		public MavenDownloader() : this(new HttpClient())
@@ -275,6 +279,19 @@ namespace Belveza.Development.Maven
 				// A key already resolved is skipped even if it was queued twice before either was
 				// dequeued.
 				if (artifacts.ContainsKey(key)) continue;
+
+				// A version that is neither given nor managed is the latest one the repository has.
+				if (string.IsNullOrWhiteSpace(v))
+				{
+					try
+					{
+						v = GetLatestVersion(g, a, allowBeta);
+					}
+					catch (InvalidOperationException)
+					{
+						v = null;
+					}
+				}
 
 				if (string.IsNullOrWhiteSpace(v))
 				{
