@@ -9,21 +9,14 @@ metadata's <latest> (else <release>, else its last <version>) as latestVersion.
 
 Usage: maven_repo.py --port PORT --dir FOLDER
 """
-import argparse, json, os, re
+import json, os, re
 import xml.etree.ElementTree as ET
-from http.server import HTTPServer, BaseHTTPRequestHandler
 from urllib.parse import urlsplit, parse_qs, unquote
+import stub_http
 
 
-class Handler(BaseHTTPRequestHandler):
+class Handler(stub_http.Handler):
     root = None
-
-    def reply(self, code, body, ctype="application/octet-stream"):
-        self.send_response(code)
-        self.send_header("Content-Type", ctype)
-        self.send_header("Content-Length", str(len(body)))
-        self.end_headers()
-        self.wfile.write(body)
 
     def do_GET(self):
         url = urlsplit(self.path)
@@ -57,19 +50,11 @@ class Handler(BaseHTTPRequestHandler):
             docs.append({"id": f"{group}:{artifact}", "g": group, "a": artifact, "latestVersion": latest, "p": "jar"})
         return docs
 
-    def log_message(self, *args):
-        pass
-
 
 def main():
-    parser = argparse.ArgumentParser()
-    parser.add_argument("--port", type=int, required=True)
-    parser.add_argument("--dir", required=True)
-    args = parser.parse_args()
+    args = stub_http.arguments()
     Handler.root = os.path.abspath(args.dir)
-    server = HTTPServer(("127.0.0.1", args.port), Handler)
-    print(f"listening on 127.0.0.1:{server.server_port}", flush=True)
-    server.serve_forever()
+    stub_http.serve(Handler, args.port)
 
 
 if __name__ == "__main__":

@@ -11,12 +11,12 @@ Id and version come from each package's nuspec.
 
 Usage: nuget_feed.py --port PORT --dir FOLDER [--key APIKEY]
 """
-import argparse, email.parser, email.policy, io, os, re, sys, zipfile
+import email.parser, email.policy, io, os, re, zipfile
 import xml.etree.ElementTree as ET
 from datetime import datetime, timezone
-from http.server import HTTPServer, BaseHTTPRequestHandler
 from urllib.parse import urlsplit, parse_qs, unquote
 from xml.sax.saxutils import escape
+import stub_http
 
 
 def read_nuspec(data):
@@ -84,16 +84,9 @@ def atom(entries, base):
     return "\n".join(out).encode("utf-8")
 
 
-class Handler(BaseHTTPRequestHandler):
+class Handler(stub_http.Handler):
     feed = None
     key = None
-
-    def reply(self, code, body=b"", ctype="text/plain"):
-        self.send_response(code)
-        self.send_header("Content-Type", ctype)
-        self.send_header("Content-Length", str(len(body)))
-        self.end_headers()
-        self.wfile.write(body)
 
     def do_GET(self):
         url = urlsplit(self.path)
@@ -127,20 +120,11 @@ class Handler(BaseHTTPRequestHandler):
                 return self.reply(201, f"Created {pid} {ver}".encode())
         self.reply(400, b"No package field")
 
-    def log_message(self, *args):
-        pass
-
 
 def main():
-    parser = argparse.ArgumentParser()
-    parser.add_argument("--port", type=int, required=True)
-    parser.add_argument("--dir", required=True)
-    parser.add_argument("--key")
-    args = parser.parse_args()
+    args = stub_http.arguments(("--key", False))
     Handler.feed, Handler.key = Feed(args.dir), args.key
-    server = HTTPServer(("127.0.0.1", args.port), Handler)
-    print(f"listening on 127.0.0.1:{server.server_port}", flush=True)
-    server.serve_forever()
+    stub_http.serve(Handler, args.port)
 
 
 if __name__ == "__main__":

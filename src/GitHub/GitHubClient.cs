@@ -20,12 +20,12 @@ namespace Belveza.Development.GitHub
     private readonly HttpClient m_httpClient;
     private string m_authenticatedUserLogin;
 
-    public GitHubClient(string apiToken)
+    public GitHubClient(string apiToken, string apiBaseUrl = API_BASE_URL)
     {
       if (string.IsNullOrWhiteSpace(apiToken))
         throw new ArgumentException("GitHub API token must be specified.", nameof(apiToken));
 
-      m_httpClient = new HttpClient() { BaseAddress = new Uri(API_BASE_URL) };
+      m_httpClient = new HttpClient() { BaseAddress = new Uri(apiBaseUrl) };
       m_httpClient.DefaultRequestHeaders.Accept.Add(new MediaTypeWithQualityHeaderValue("application/vnd.github+json"));
       // The token is trimmed, so surrounding whitespace never reaches the Authorization header.
       m_httpClient.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", apiToken.Trim());

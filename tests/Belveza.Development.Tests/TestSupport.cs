@@ -1,4 +1,5 @@
 using System.Diagnostics;
+using System.Runtime.CompilerServices;
 
 namespace Belveza.Development.Tests;
 
@@ -32,6 +33,21 @@ public sealed class TempDir : IDisposable
 
 public static class Repo
 {
+    /// <summary>
+    /// Puts the stand-ins of stubs/ first on PATH and gives git a committer, for this process and
+    /// the programs it starts.
+    /// </summary>
+    [ModuleInitializer]
+    internal static void Initialize()
+    {
+        Environment.SetEnvironmentVariable("PATH", Stubs + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH"));
+        foreach (var name in new[] { "GIT_AUTHOR", "GIT_COMMITTER" })
+        {
+            Environment.SetEnvironmentVariable(name + "_NAME", "Test");
+            Environment.SetEnvironmentVariable(name + "_EMAIL", "test@example.invalid");
+        }
+    }
+
     /// <summary>The repository root: the folder that holds the solution file.</summary>
     public static string Root { get; } = FindRoot();
 
