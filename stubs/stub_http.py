@@ -8,6 +8,8 @@ class Handler(BaseHTTPRequestHandler):
         self.send_response(code)
         self.send_header("Content-Type", ctype)
         self.send_header("Content-Length", str(len(body)))
+        # Each connection serves one request, so no client may wait to reuse it.
+        self.send_header("Connection", "close")
         self.end_headers()
         self.wfile.write(body)
 
