@@ -93,7 +93,7 @@ namespace Belveza.Development
 						LastWriteTimeUtc = fiSolution.LastWriteTimeUtc,
 						ProjectCount = CountProjects(fiSolution.FullName),
 						Type = SolutionType.VisualStudio,
-				DisplayType = SolutionType.VisualStudio.ToDisplayString()
+						DisplayType = SolutionType.VisualStudio.ToDisplayString()
 					});
 				}
 
