@@ -66,7 +66,7 @@ namespace Belveza.Development.AI.Parsing
 					Machine          = machineName,
 					SessionId        = transcript.SessionId ?? Path.GetFileNameWithoutExtension(file),
 					ProjectPath      = transcript.ProjectPath ?? "",
-					ThreadTitle      = transcript.ThreadTitle ?? transcript.Events.Select(e => e.Prompt).FirstOrDefault(p => p != null) ?? "",
+					ThreadTitle      = GetTitle(transcript) ?? "",
 					SourcePath       = file,
 					StartTime        = transcript.Events.Min(e => e.Time),
 					EndTime          = transcript.Events.Max(e => e.Time),
@@ -86,6 +86,7 @@ namespace Belveza.Development.AI.Parsing
 		public IEnumerable<AIPromptTurn> ParsePromptTurns(string sessionFile, string machineName)
 		{
 			var transcript = Read(sessionFile);
+			var title = GetTitle(transcript);
 			var turns = new List<AIPromptTurn>();
 			AIPromptTurn current = null;
 
@@ -99,7 +100,7 @@ namespace Belveza.Development.AI.Parsing
 						Machine           = machineName,
 						SessionSourcePath = sessionFile,
 						ProjectPath       = transcript.ProjectPath ?? "",
-						ThreadTitle       = transcript.ThreadTitle ?? turns.FirstOrDefault()?.UserPromptText ?? e.Prompt,
+						ThreadTitle       = title,
 						TurnIndex         = turns.Count,
 						UserPromptText    = e.Prompt,
 						StartTime         = e.Time,
@@ -119,6 +120,12 @@ namespace Belveza.Development.AI.Parsing
 
 			return turns;
 		}
+
+		/// <summary>
+		/// The transcript's own title, else its first prompt; null when it holds no prompt.
+		/// </summary>
+		private static string GetTitle(Transcript transcript)
+			=> transcript.ThreadTitle ?? transcript.Events.Select(e => e.Prompt).FirstOrDefault(p => p != null);
 
 		private Transcript Read(string file)
 		{
